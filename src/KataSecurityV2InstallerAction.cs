@@ -24,12 +24,12 @@ internal static class KataSecurityV2InstallerAction
             // If the resource is missing, the stream is null and the resulting exception falls
             // through to exit code 3.
             using (var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("SecurityV2.ps1.gz"))
-            using (var decompressed = new MemoryStream())
+            using (var compressed = new MemoryStream())
             {
                 // The bytes copied here are still gzip-compressed. The PowerShell prologue below
                 // does the decompression.
-                resource.CopyTo(decompressed);
-                encodedScript = Convert.ToBase64String(decompressed.ToArray());
+                resource.CopyTo(compressed);
+                encodedScript = Convert.ToBase64String(compressed.ToArray());
             }
 
             var script =
